@@ -50,6 +50,7 @@ namespace InstallCustomAction
 
         private const string filePref = @"file:\";
         private string appPath;
+        private Exception taskError;
         private IContainer components;
 
         public CustomInstaller()
@@ -86,6 +87,11 @@ namespace InstallCustomAction
                     // the device application manager exits. If that process never exits, Commit
                     // never returns.
                     syncEvent.WaitOne();
+
+                    // A step of the worker that failed stops setup here, as an exception on the
+                    // pool thread would end the setup process.
+                    if (taskError != null)
+                        throw new InstallException("The device application manager could not be run: " + taskError.Message, taskError);
                 }
             }
             else
@@ -110,40 +116,49 @@ namespace InstallCustomAction
             string strArguments = " ";
             int i = 0;
 
-            //create ceappmgr arguments string   
-            for (i = 0; i < ip.IniFiles.Length; i++)
+            try
             {
-                string targetdir = Context.Parameters["targetdir"];
-                string path = Path.Combine(targetdir, ip.IniFiles[i]);
-
-                // Drops a leading "file:\" so the manager gets a plain path, e.g.
-                // "file:\C:\App\SQL.ini" becomes "C:\App\SQL.ini".
-                if (path.StartsWith(filePref))
+                //create ceappmgr arguments string   
+                for (i = 0; i < ip.IniFiles.Length; i++)
                 {
-                    int startIndex = filePref.Length;
-                    path = path.Substring(startIndex);
+                    string targetdir = Context.Parameters["targetdir"];
+                    string path = Path.Combine(targetdir, ip.IniFiles[i]);
+
+                    // Drops a leading "file:\" so the manager gets a plain path, e.g.
+                    // "file:\C:\App\SQL.ini" becomes "C:\App\SQL.ini".
+                    if (path.StartsWith(filePref))
+                    {
+                        int startIndex = filePref.Length;
+                        path = path.Substring(startIndex);
+                    }
+
+                    // Quoting keeps paths with spaces as one argument. Three files give " "a" "b" "c"
+                    // ".
+                    strArguments = strArguments + "\"" + path + "\" ";
                 }
 
-                // Quoting keeps paths with spaces as one argument. Three files give " "a" "b" "c"
-                // ".
-                strArguments = strArguments + "\"" + path + "\" ";
+                Process Execute = new Process();
+                Execute.StartInfo.FileName = appPath;
+                Execute.StartInfo.Arguments = strArguments;
+                //start ceappmgr process
+                Execute.Start();
+
+                while (!Execute.HasExited)
+                {
+                    nIterations = 1000;
+                    Thread.Sleep(nIterations);
+                }
             }
-
-            Process Execute = new Process();
-            Execute.StartInfo.FileName = appPath;
-            Execute.StartInfo.Arguments = strArguments;
-            //start ceappmgr process
-            Execute.Start();
-
-            while (!Execute.HasExited)
+            catch (Exception ex)
             {
-                nIterations = 1000;
-                Thread.Sleep(nIterations);
+                taskError = ex;
             }
-
-            // This releases the WaitOne in Commit, so it must run only after the manager has
-            // exited.
-            reset.Set();
+            finally
+            {
+                // This releases the WaitOne in Commit, so it must run only after the manager has
+                // exited or a step has failed.
+                reset.Set();
+            }
         }
 
         public override void Uninstall(IDictionary savedState)

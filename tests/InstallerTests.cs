@@ -106,6 +106,14 @@ public class InstallerTests
     }
 
     [Fact]
+    public void CommitStopsSetupWhenTheManagerCannotBeStarted()
+    {
+        Registry.LocalMachine.OpenSubKey(ManagerKey, true).SetValue(null, Path.Combine(Stubs, "missing.exe"));
+
+        Assert.Throws<InstallException>(() => Create<CustomInstaller>(TargetDir).Commit(new Hashtable()));
+    }
+
+    [Fact]
     public void CommitStartsNothingWhenTheKeyHoldsNoPath()
     {
         Registry.LocalMachine.OpenSubKey(ManagerKey, true).DeleteValue("");
