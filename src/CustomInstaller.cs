@@ -73,6 +73,7 @@ namespace InstallCustomAction
             if (subk != null)
             {
                 appPath = subk.GetValue(null) as string;
+                subk.Close();
 
                 // If the key exists without a default string value, Commit returns without
                 // starting anything.
@@ -148,6 +149,7 @@ namespace InstallCustomAction
                     nIterations = 1000;
                     Thread.Sleep(nIterations);
                 }
+                Execute.Dispose();
             }
             catch (Exception ex)
             {
