@@ -129,8 +129,7 @@ namespace InstallCustomAction
                     // "file:\C:\App\SQL.ini" becomes "C:\App\SQL.ini".
                     if (path.StartsWith(filePref))
                     {
-                        int startIndex = filePref.Length;
-                        path = path.Substring(startIndex);
+                        path = path.Substring(filePref.Length);
                     }
 
                     // Quoting keeps paths with spaces as one argument. Three files give " "a" "b" "c"
