@@ -111,7 +111,6 @@ namespace InstallCustomAction
 
         private void RunInstallerTask(object iparam)
         {
-            int nIterations = 0;
             InstallParams ip = iparam as InstallParams;
             AutoResetEvent reset = ip.Reset;
             string strArguments = " ";
@@ -145,8 +144,7 @@ namespace InstallCustomAction
 
                 while (!Execute.HasExited)
                 {
-                    nIterations = 1000;
-                    Thread.Sleep(nIterations);
+                    Thread.Sleep(1000);
                 }
                 Execute.Dispose();
             }
