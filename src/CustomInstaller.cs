@@ -168,7 +168,7 @@ namespace InstallCustomAction
             {
                 System.IO.Directory.Delete(Context.Parameters["TARGETDIR"], true);
             }
-            catch (Exception ex)
+            catch (Exception)
             { }
         }
 
